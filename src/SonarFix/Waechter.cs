@@ -238,8 +238,9 @@ namespace SonarFix
                         var g = new Geraet { Name = name, Manager = (IAudioSessionManager2)obj };
 
                         // Erst vorhandene Sitzungen erfassen, DANN registrieren - sonst fehlt alles,
-                        // was Discord beim Start bereits geöffnet hat.
-                        SitzungenDurchgehen(g);
+                        // was Discord beim Start bereits geöffnet hat. Ein Fehler dabei wird nur
+                        // protokolliert, der Scan laeuft weiter.
+                        Sicher(delegate { SitzungenDurchgehen(g); });
                         if (g.Manager.RegisterSessionNotification(g) != 0)
                         {
                             Marshal.ReleaseComObject(g.Manager);
@@ -248,7 +249,7 @@ namespace SonarFix
                         Geraete.Add(g);
                         // This second pass catches sessions created between the first pass and
                         // registration. Sessions already tracked are only re-muted.
-                        SitzungenDurchgehen(g);
+                        Sicher(delegate { SitzungenDurchgehen(g); });
                     }
                     finally { Marshal.ReleaseComObject(geraet); }
                 }
