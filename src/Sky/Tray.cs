@@ -15,7 +15,7 @@ namespace Sky
         /// </summary>
         public Tray(AppInfo a, Func<string> zustand, List<KeyValuePair<string, Action>> eintraege)
         {
-            A = a;
+            Anwendung = a;
             Zustand = zustand;
             // Control im Hauptthread anlegen - sonst fehlt BeginInvoke das Fenster-Handle.
             Bote.CreateControl();
@@ -72,7 +72,7 @@ namespace Sky
         private void Hinweis()
         {
             // Without a status callback the tooltip falls back to "aktiv".
-            string t = A.Name + " · " + (Zustand != null ? Zustand() : "aktiv");
+            string t = Anwendung.Name + " · " + (Zustand != null ? Zustand() : "aktiv");
             // NotifyIcon.Text rejects texts longer than 63 characters, so longer status strings
             // are cut off.
             Symbol.Text = t.Length > 63 ? t.Substring(0, 63) : t;
@@ -115,7 +115,7 @@ namespace Sky
             return SystemIcons.Application;
         }
 
-        private readonly AppInfo A;
+        private readonly AppInfo Anwendung;
         private readonly NotifyIcon Symbol;
         private readonly Func<string> Zustand;
         private readonly Timer Takt;
