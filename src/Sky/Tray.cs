@@ -139,7 +139,7 @@ namespace Sky
                 // Only selected and enabled items get the translucent accent. All others get the
                 // solid background.
                 using (SolidBrush b = new SolidBrush(e.Item.Selected && e.Item.Enabled
-                    ? Color.FromArgb(40, Akzent) : Color.FromArgb(22, 25, 27)))
+                    ? Color.FromArgb(40, Akzent) : DunkleFarben.Grund))
                     e.Graphics.FillRectangle(b, r);
                 if (e.Item.Selected && e.Item.Enabled)
                     using (Pen p = new Pen(Color.FromArgb(110, Akzent)))
@@ -162,7 +162,7 @@ namespace Sky
 
         private class DunkleFarben : ProfessionalColorTable
         {
-            private static readonly Color Grund = Color.FromArgb(22, 25, 27);
+            internal static readonly Color Grund = Color.FromArgb(22, 25, 27);
             private static readonly Color Rand = Color.FromArgb(46, 51, 54);
             public override Color ToolStripDropDownBackground { get { return Grund; } }
             public override Color ImageMarginGradientBegin { get { return Grund; } }
